@@ -178,15 +178,19 @@ namespace UnityEngine
 
         /// <summary>
         /// One frame: Start once on each component that appeared since the last frame and whose
-        /// object still stands, then the destroyed objects leave their scenes.
+        /// object still stands, then the destroyed objects leave their scenes and parents.
         /// </summary>
         public static void RunFrame()
         {
             var starting = pending.ToArray();
             pending.Clear();
             foreach (var component in starting.Where(c => !c.gameObject.destroyed)) Call(component, "Start");
-            SceneManagement.SceneManager.GetActiveScene().objects.RemoveAll(obj => obj.destroyed);
-            SceneManagement.SceneManager.dontDestroyOnLoad.objects.RemoveAll(obj => obj.destroyed);
+            foreach (var scene in new[] { SceneManagement.SceneManager.GetActiveScene(), SceneManagement.SceneManager.dontDestroyOnLoad })
+                foreach (var obj in scene.objects.Where(obj => obj.destroyed).ToArray())
+                {
+                    obj.transform.parent = null;
+                    scene.objects.Remove(obj);
+                }
         }
 
         internal static void Call(Component component, string message) =>
