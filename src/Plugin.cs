@@ -667,7 +667,7 @@ namespace WhiteKnuckleRandomizer
             static void Postfix()
             {
                 
-                Logger.LogInfo($"{StatManager.saveData.GetGamemodeTrinkets(CL_GameManager.GetGamemodeName(true, false)).Capacity} Trinkets found");
+                Logger.LogInfo($"{StatManager.saveData.GetGamemodeTrinkets(CL_GameManager.GetGamemodeName(true, false)).Count} Trinkets found");
                 foreach (var thing in StatManager.saveData.GetGamemodeTrinkets(CL_GameManager.GetGamemodeName(true, false)))
                 {
                     Logger.LogInfo(thing);
