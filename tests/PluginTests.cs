@@ -65,6 +65,16 @@ public class PluginTests
         return prefab;
     }
 
+    /// <summary>An item prefab that a trinket in the asset database grants.</summary>
+    static GameObject GrantedItemPrefab()
+    {
+        var granted = ItemPrefab<HandItem>("Item_Granted");
+        var trinket = ScriptableObject.CreateInstance<Trinket>();
+        trinket.itemsToGrant.Add(granted.GetComponent<Item_Object>());
+        CL_AssetManager.baseDatabase.trinketAssets.Add(trinket);
+        return granted;
+    }
+
     static void StartGame()
     {
         new GameObject("Game Manager").AddComponent<CL_GameManager>();
@@ -139,10 +149,7 @@ public class PluginTests
     [Fact]
     public void Job3_FirstStartBuildsPoolWithWeightsAndMarksGrantedItems()
     {
-        var granted = ItemPrefab<HandItem>("Item_Granted");
-        var trinket = ScriptableObject.CreateInstance<Trinket>();
-        trinket.itemsToGrant.Add(granted.GetComponent<Item_Object>());
-        CL_AssetManager.baseDatabase.trinketAssets.Add(trinket);
+        var granted = GrantedItemPrefab();
         BuildPool(ItemPrefab<HandItem>("Item_Pool3"), DenizenPrefab("Denizen_Pool3"), StandIn.Prefab("No_Item"));
         Assert.Equal(2, Plugin.prefabs.Count);
         var config = File.ReadAllText(ConfigPath);
@@ -259,10 +266,7 @@ public class PluginTests
     [Fact]
     public void Job7_GrantedEatenAndLoadedItemsAreNeverSwapped()
     {
-        var granted = ItemPrefab<HandItem>("Item_Granted");
-        var trinket = ScriptableObject.CreateInstance<Trinket>();
-        trinket.itemsToGrant.Add(granted.GetComponent<Item_Object>());
-        CL_AssetManager.baseDatabase.trinketAssets.Add(trinket);
+        var granted = GrantedItemPrefab();
         Randomize(DenizenPrefab("Denizen_Roach"));
 
         var food = ItemPrefab<HandItem_Food>("Item_Food");
