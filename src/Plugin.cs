@@ -2,7 +2,7 @@
  * Adds a "Randomizer" game-mode setting. While it is active, each item and denizen is replaced, as
  * its Start runs, by a clone of a prefab drawn from a weighted pool. InjectSetting puts the
  * setting on the gamemode screen. GameStart builds the pool on the first CL_GameManager.Start, and
- * on later starts sets the static Randomize flag from whether setting "rndm" is active. The
+ * on every start sets the static Randomize flag from whether setting "rndm" is active. The
  * Item_Object and Denizen Start prefixes both call ReplacerLogic, which picks, rerolls and places
  * the replacement, then destroys the original and skips its Start. The ExcludeFromSwap marker is
  * the shared state that stops swaps: it is added to replacements, granted trinket items, eaten
@@ -323,9 +323,9 @@ namespace WhiteKnuckleRandomizer
                 
 
                 // Trinkets, perk-adding items, and items whose HandItem is one of the five listed
-                // types count as rare. A rare clone is destroyed and replaced with an instance of
-                // EnsureNoRareItem's pick. The skip flag ensures that only the first matching rule
-                // applies.
+                // types count as rare. Nine times in ten, a rare clone is destroyed and replaced with
+                // an instance of EnsureNoRareItem's pick. The skip flag ensures that only the first
+                // matching rule applies.
                 if (rareTrinkets.Value)
                 {
                     // GetComponent returns a single HandItem, so only that component's type is
@@ -339,7 +339,7 @@ namespace WhiteKnuckleRandomizer
                         // lower-case "trinket".
                         if (gameObject.name.Contains("Trinket"))
                         {
-                            if (UnityEngine.Random.Range(0, 10) <= 9)
+                            if (UnityEngine.Random.Range(0, 10) < 9)
                             {
                                 UnityEngine.Object.Destroy(gameObject);
                                 gameObject = UnityEngine.Object.Instantiate(EnsureNoRareItem());
@@ -352,7 +352,7 @@ namespace WhiteKnuckleRandomizer
                             {
                                 if (item.itemData.executionModules[i].GetType() == typeof(ItemExecutionModule_PerkAdder))
                                 {
-                                    if (UnityEngine.Random.Range(0, 10) <= 9)
+                                    if (UnityEngine.Random.Range(0, 10) < 9)
                                     {
                                         UnityEngine.Object.Destroy(gameObject);
                                         gameObject = UnityEngine.Object.Instantiate(EnsureNoRareItem());
@@ -375,7 +375,7 @@ namespace WhiteKnuckleRandomizer
                                     type == typeof(HandItem_GrapplingHook)
                                     )
                                 {
-                                    if (UnityEngine.Random.Range(0, 10) <= 9)
+                                    if (UnityEngine.Random.Range(0, 10) < 9)
                                     {
                                         UnityEngine.Object.Destroy(gameObject);
                                         gameObject = UnityEngine.Object.Instantiate(EnsureNoRareItem());
@@ -511,8 +511,9 @@ namespace WhiteKnuckleRandomizer
             private static void Postfix()
             {
 
-                // The first call builds the pool and returns. Each later call only sets Randomize
-                // from whether "rndm" is active for the current gamemode, and logs the result.
+                // The first call builds the pool, then calls itself once more. Each later call only
+                // sets Randomize from whether "rndm" is active for the current gamemode, and logs
+                // the result.
                 if (Initialized)
                 {
                     if (StatManager.saveData.IsSettingActive(CL_GameManager.GetCurrentGamemode().gamemodeName, "rndm"))
@@ -617,11 +618,13 @@ namespace WhiteKnuckleRandomizer
                             Logger.LogWarning("Couldnt find Hunter Denizen");
                             evilMode.Value = false;
                             Initialized = true;
+                            Postfix();
                             return;
                         }
                         prefabs = new List<GameobjectWithWeight> {goobert,goobert ,goobert  };
                     }
                     Initialized = true;
+                    Postfix();
                     
                 }
                 catch (System.Exception e)

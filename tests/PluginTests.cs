@@ -176,10 +176,12 @@ public class PluginTests
     }
 
     [Fact]
-    public void Job4_LaterStartsFollowTheRandomizerSetting()
+    public void Job4_EveryStartFollowsTheRandomizerSetting()
     {
-        BuildPool(DenizenPrefab("Denizen_Roach"));
+        Plugin.Randomize = false;
         StatManager.saveData.activeSettings["Campaign"] = new() { "rndm" };
+        BuildPool(DenizenPrefab("Denizen_Roach"));
+        Assert.True(Plugin.Randomize);
         StartGame();
         Assert.True(Plugin.Randomize);
         StatManager.saveData.activeSettings["Campaign"].Clear();
@@ -250,13 +252,14 @@ public class PluginTests
     }
 
     [Fact]
-    public void RareItemsAreSwappedForPlainOnesOnlyWhenTrinketsAreRare()
+    public void RareItemsAreMostlySwappedForPlainOnesOnlyWhenTrinketsAreRare()
     {
         var perk = ItemPrefab<HandItem>("Item_Perk");
         perk.GetComponent<Item_Object>().itemData.executionModules.Add(new ItemExecutionModule_PerkAdder());
         Randomize(ItemPrefab<HandItem>("Item_Trinket_Lucky"), perk, ItemPrefab<HandItem_Melee_Rapier>("Item_Rapier"), ItemPrefab<HandItem>("Item_Rock"));
         Plugin.rareTrinkets.Value = true;
-        for (var i = 0; i < 20; i++) Assert.Equal("Item_Rock", Swap(ItemPrefab<HandItem>("Item_Pipe")));
+        var picks = Enumerable.Range(0, 200).Select(_ => Swap(ItemPrefab<HandItem>("Item_Pipe"))).ToList();
+        Assert.InRange(picks.Count(pick => pick == "Item_Rock"), 150, 199);
 
         Randomize(ItemPrefab<HandItem>("Item_Trinket_Lucky"));
         Plugin.rareTrinkets.Value = false;
