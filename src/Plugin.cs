@@ -213,22 +213,22 @@ namespace WhiteKnuckleRandomizer
                 // Used only in the item branch, where an item with no HandItem components is never
                 // returned.
                 var components = gobj.GetComponents(typeof(HandItem));
-                var item = gobj.gameObject.GetComponent<Item_Object>();
+                var item = gobj.GetComponent<Item_Object>();
                 if (item != null)
                 {
                     if (!gobj.name.Contains("Trinket") && !gobj.name.Contains("trinket"))
                     {
-                        bool good = false;
+                        bool hasPerkAdder = false;
 
                         // A single PerkAdder module is enough to mark the item as rare here.
                         for (int i = 0; i < item.itemData.executionModules.Count; i++)
                         {
                             if (item.itemData.executionModules[i].GetType() == typeof(ItemExecutionModule_PerkAdder))
                             {
-                                good = true;
+                                hasPerkAdder = true;
                             }
                         }
-                        if (!good)
+                        if (!hasPerkAdder)
                         {
                             // One allowed component is enough to return the item; an item whose
                             // HandItem components are all of the listed types is rejected, and
@@ -284,7 +284,7 @@ namespace WhiteKnuckleRandomizer
                 {
                     // Items already held in an inventory keep their identity; denizens skip this
                     // test.
-                    if (!isDenizen && ((Item_Object)(object)__instance).itemData.inventory != null)
+                    if (!isDenizen && ((Item_Object)__instance).itemData.inventory != null)
                     {
                         return true;
                     }
@@ -330,9 +330,9 @@ namespace WhiteKnuckleRandomizer
                 {
                     // GetComponent returns a single HandItem, so only that component's type is
                     // tested below, whereas EnsureNoRareItem tests each component.
-                    var secondComponent = gameObject.GetComponent<HandItem>();
+                    var handItem = gameObject.GetComponent<HandItem>();
                     bool skip = false;
-                    var item = gameObject.gameObject.GetComponent<Item_Object>();
+                    var item = gameObject.GetComponent<Item_Object>();
                     if (item != null)
                     {
                         // Case-sensitive match, whereas EnsureNoRareItem also checks the
@@ -364,9 +364,9 @@ namespace WhiteKnuckleRandomizer
                         }
                         if(!skip)
                         {
-                            if(secondComponent != null)
+                            if(handItem != null)
                             {
-                                var type = secondComponent.GetType();
+                                var type = handItem.GetType();
                                 if(
                                     type == typeof(HandItem_Rewind) ||
                                     type == typeof(HandItem_Glove) ||
@@ -602,18 +602,18 @@ namespace WhiteKnuckleRandomizer
                     {
                         // Keeps the last prefab whose name contains "Hunter" and makes it the
                         // whole pool, so every draw returns it.
-                        GameobjectWithWeight goobert = default(GameobjectWithWeight);
+                        GameobjectWithWeight hunter = default(GameobjectWithWeight);
                         for (int i = 0; i < prefabs.Count; i++)
                         {
                             if (
                                 prefabs[i].gobject.name.Contains("Hunter"))
                             {
-                                goobert = prefabs[i];
+                                hunter = prefabs[i];
                             }
                         }
                         // If no Hunter is found, evilMode is switched off in the config and the
                         // full pool stays in place.
-                        if (goobert.gobject == null)
+                        if (hunter.gobject == null)
                         {
                             Logger.LogWarning("Couldnt find Hunter Denizen");
                             evilMode.Value = false;
@@ -621,7 +621,7 @@ namespace WhiteKnuckleRandomizer
                             Postfix();
                             return;
                         }
-                        prefabs = new List<GameobjectWithWeight> {goobert,goobert ,goobert  };
+                        prefabs = new List<GameobjectWithWeight> {hunter,hunter ,hunter  };
                     }
                     Initialized = true;
                     Postfix();
@@ -661,7 +661,7 @@ namespace WhiteKnuckleRandomizer
         }
 
         [HarmonyPatch(typeof(UI_TrinketPicker),"SelectTrinket")]
-        private static class check
+        private static class TrinketPickLogger
         {
             /// <summary>
             /// Logs the trinkets saved for the current gamemode after one is picked, without
@@ -671,15 +671,15 @@ namespace WhiteKnuckleRandomizer
             {
                 
                 Logger.LogInfo($"{StatManager.saveData.GetGamemodeTrinkets(CL_GameManager.GetGamemodeName(true, false)).Count} Trinkets found");
-                foreach (var thing in StatManager.saveData.GetGamemodeTrinkets(CL_GameManager.GetGamemodeName(true, false)))
+                foreach (var trinket in StatManager.saveData.GetGamemodeTrinkets(CL_GameManager.GetGamemodeName(true, false)))
                 {
-                    Logger.LogInfo(thing);
+                    Logger.LogInfo(trinket);
                 }
             }
         }
 
         [HarmonyPatch(typeof(UI_GamemodeScreen), "LoadGamemode")]
-        private static class check2
+        private static class GamemodeLoadLogger
         {
             /// <summary>
             /// Logs the gamemode name and its saved trinkets when a gamemode loads.
@@ -687,9 +687,9 @@ namespace WhiteKnuckleRandomizer
             static void Postfix(UI_GamemodeScreen __instance)
             {
                 Logger.LogInfo("Loading gamemode " + __instance.GetGamemode().gamemodeName);
-                foreach (var thing in StatManager.saveData.GetGamemodeTrinkets(CL_GameManager.GetGamemodeName(true, false)))
+                foreach (var trinket in StatManager.saveData.GetGamemodeTrinkets(CL_GameManager.GetGamemodeName(true, false)))
                 {
-                    Logger.LogInfo(thing);
+                    Logger.LogInfo(trinket);
                 }
             }
         }
