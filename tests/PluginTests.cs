@@ -123,7 +123,7 @@ public class PluginTests
         SceneManager.GetActiveScene().GetRootGameObjects().Any(root => root.transform.GetComponentsInChildren<Transform>().Any(t => t.gameObject == obj));
 
     [Fact]
-    public void Job1_AwakeBindsSettingsLogsPatchesAndKeepsItself()
+    public void AwakeBindsSettingsLogsPatchesAndKeepsItself()
     {
         Assert.Contains("Plugin whiteknucklerandomizermod is loaded!", loadLog);
         var config = File.ReadAllText(ConfigPath);
@@ -136,7 +136,7 @@ public class PluginTests
     }
 
     [Fact]
-    public void Job2_FillSettingsAddsRandomizerOnce()
+    public void FillSettingsAddsRandomizerOnce()
     {
         var panel = new GameObject("Panel").AddComponent<UI_GamemodeScreen_Panel>();
         panel.gamemode = CL_GameManager.gamemode;
@@ -147,7 +147,7 @@ public class PluginTests
     }
 
     [Fact]
-    public void Job3_FirstStartBuildsPoolWithWeightsAndMarksGrantedItems()
+    public void FirstStartBuildsPoolWithWeightsAndMarksGrantedItems()
     {
         var granted = GrantedItemPrefab();
         BuildPool(ItemPrefab<HandItem>("Item_Pool3"), DenizenPrefab("Denizen_Pool3"), StandIn.Prefab("No_Item"));
@@ -176,7 +176,7 @@ public class PluginTests
     }
 
     [Fact]
-    public void Job4_EveryStartFollowsTheRandomizerSetting()
+    public void EveryStartFollowsTheRandomizerSetting()
     {
         Plugin.Randomize = false;
         StatManager.saveData.activeSettings["Campaign"] = new() { "rndm" };
@@ -192,7 +192,7 @@ public class PluginTests
     }
 
     [Fact]
-    public void Job5_ItemIsReplacedInPlace_InventoryItemStays()
+    public void ItemIsReplacedInPlace_InventoryItemStays()
     {
         Randomize(ItemPrefab<HandItem>("Item_Rock"));
         var spot = new GameObject("Spot").transform;
@@ -212,7 +212,7 @@ public class PluginTests
     }
 
     [Fact]
-    public void Job6_DenizenIsTeleportedReplacement_HunterFaceMotherStay()
+    public void DenizenIsTeleportedReplacement_HunterFaceMotherStay()
     {
         Randomize(DenizenPrefab("Denizen_Roach"));
         Assert.Equal("Denizen_Roach", Swap(DenizenPrefab("Denizen_Crawler")));
@@ -267,7 +267,7 @@ public class PluginTests
     }
 
     [Fact]
-    public void Job7_GrantedEatenAndLoadedItemsAreNeverSwapped()
+    public void GrantedEatenAndLoadedItemsAreNeverSwapped()
     {
         var granted = GrantedItemPrefab();
         Randomize(DenizenPrefab("Denizen_Roach"));
@@ -298,7 +298,7 @@ public class PluginTests
     }
 
     [Fact]
-    public void Job8_TrinketPickAndGamemodeLoadLogTrinkets()
+    public void TrinketPickAndGamemodeLoadLogTrinkets()
     {
         var screen = new GameObject("Screen");
         foreach (var name in new[] { "Compass", "Grip", "Lantern" })
@@ -315,7 +315,7 @@ public class PluginTests
     }
 
     [Fact]
-    public void Job9_DestroyedPluginIsReaddedToFirstRoot_OrUnpatchesWhenThatFails()
+    public void DestroyedPluginIsReaddedToFirstRoot_OrUnpatchesWhenThatFails()
     {
         var host = new GameObject("Plugin Host");
         host.AddComponent<Plugin>();
